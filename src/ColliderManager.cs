@@ -1,4 +1,3 @@
-using Halfling.EXT;
 using Halfling.Geometry.Dim2;
 using System;
 using System.Collections;

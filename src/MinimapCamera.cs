@@ -1,9 +1,4 @@
 using UnityEngine;
-using ShipBuilder.Buildable;
-using ShipBuilder.Buildable.Rooms;
-using ShipBuilder.Terrain;
-using ShipBuilder.Terrain.Meshes;
-using Halfling.BSP;
 
 namespace ShipBuilder
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Job = ShipBuilder.Jobs.Job;
+using Job = ShipBuilder.Job;
 
 namespace ShipBuilder
 {

@@ -1,4 +1,3 @@
-using halfling.direction2d;
 using UnityEngine;
 
 namespace ShipBuilder

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Halfling.Effects;
 using Halfling.Geometry.Dim2;
 using UnityEngine;
 using Random = UnityEngine.Random;
