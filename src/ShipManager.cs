@@ -111,9 +111,16 @@ namespace ShipBuilder
             HandleShipChanges();
         }
 
+        public void Update0()
+        {
+            Jobs.UpdateJobs();
+            People.UpdatePeople();
+        }
+
         public void LateUpdate0()
         {
             HandleShipChanges();
+            People.LateUpdatePeople();
         }
         #endregion // Unity Messages
 
