@@ -60,11 +60,15 @@ namespace ShipBuilder.Host {
 			_prefabs = Engine.NewPrefab("Prefabs");
 
 			Material invalid = Mat("Invalid", Color.red), target = Mat("Target Line", Color.red);
-			Func<GameObject, AmmoConsumer> turret = g => {
-				g.AddComponent<NetworkView>();
+			// A turret's weapon sits on a child at the part's centre: TurretBase turns its own
+			// transform and aims in its parent's (the part's) space.
+			Func<GameObject, Action<GameObject, AmmoConsumer>, GameObject> turret = (g, build) => {
 				AmmoConsumer ac = g.AddComponent<AmmoConsumer>();
 				g.AddComponent<Crewable>().LinkedAmmoConsumer = ac;
-				return ac;
+				return Obj("Turret", g.transform, m => {
+					m.AddComponent<NetworkView>();
+					build(m, ac);
+				});
 			};
 
 			ShipPart cockpit = Part("Cockpit", 2, 2, 4, 100, 2, PartLimitType.Bridge, "Commands the ship. Every ship needs exactly one.", invalid, g => {
@@ -83,30 +87,32 @@ namespace ShipBuilder.Host {
 				t.Light.intensity = 1;
 			});
 			ShipPart bulletTurret = Part("Bullet Turret", 1, 1, 2, 80, 1, PartLimitType.None, "Fires bullets at enemies in range.", invalid, g => {
-				AmmoConsumer ac = turret(g);
-				BulletTurret bt = g.AddComponent<BulletTurret>();
-				bt.AmmoConsumer = ac;
-				bt.TargetLine = target;
-				bt.BulletSpawn = Obj("BulletSpawn", g.transform, s => s.transform.localPosition = new Vector3(0.7f, 0, 0)).transform;
-				bt.BulletPrefab = Obj("Bullet", _prefabs.transform, b => {
-					b.AddComponent<Bullet>();
-					b.AddComponent<Rigidbody>().useGravity = false;
-					SphereCollider sc = b.AddComponent<SphereCollider>();
-					sc.isTrigger = true;
-					sc.radius = 0.1f;
-				}).GetComponent<Bullet>();
+				turret(g, (m, ac) => {
+					BulletTurret bt = m.AddComponent<BulletTurret>();
+					bt.AmmoConsumer = ac;
+					bt.TargetLine = target;
+					bt.BulletSpawn = Obj("BulletSpawn", m.transform, s => s.transform.localPosition = new Vector3(0.7f, 0, 0)).transform;
+					bt.BulletPrefab = Obj("Bullet", _prefabs.transform, b => {
+						b.AddComponent<Bullet>();
+						b.AddComponent<Rigidbody>().useGravity = false;
+						SphereCollider sc = b.AddComponent<SphereCollider>();
+						sc.isTrigger = true;
+						sc.radius = 0.1f;
+					}).GetComponent<Bullet>();
+				});
 			});
 			ShipPart beamTurret = Part("Beam Turret", 1, 1, 2, 120, 1, PartLimitType.None, "Burns enemies in range with a beam.", invalid, g => {
-				AmmoConsumer ac = turret(g);
-				BeamTurret bt = g.AddComponent<BeamTurret>();
-				bt.AmmoConsumer = ac;
-				bt.TargetLine = target;
-				// Beams run along the parent's +Y: turned so they leave along the turret's +X.
-				bt.BeamParent = Obj("BeamParent", g.transform, s => {
-					s.transform.localPosition = new Vector3(0.7f, 0, 0);
-					s.transform.localRotation = Quaternion.Euler(0, 0, -90);
-				}).transform;
-				bt.BeamPrefab = Obj("Beam", _prefabs.transform, b => b.AddComponent<Beam>()).GetComponent<Beam>();
+				turret(g, (m, ac) => {
+					BeamTurret bt = m.AddComponent<BeamTurret>();
+					bt.AmmoConsumer = ac;
+					bt.TargetLine = target;
+					// Beams run along the parent's +Y: turned so they leave along the turret's +X.
+					bt.BeamParent = Obj("BeamParent", m.transform, s => {
+						s.transform.localPosition = new Vector3(0.7f, 0, 0);
+						s.transform.localRotation = Quaternion.Euler(0, 0, -90);
+					}).transform;
+					bt.BeamPrefab = Obj("Beam", _prefabs.transform, b => b.AddComponent<Beam>()).GetComponent<Beam>();
+				});
 			});
 			ShipPart ammoSupplier = Part("Ammo Supplier", 1, 1, 2, 60, 1, PartLimitType.None, "Its crew carry ammo to the turrets.", invalid, g => {
 				g.AddComponent<AmmoSupplier>();

@@ -416,7 +416,7 @@ namespace ShipBuilder
 			if (!Application.isEditor)
 			{
 				// use ctrl keys we're not debugging, so that they don't trigger when scene view is in focus
-				if (Util.ControlKey && Input.GetKeyDown(KeyCode.Z) && _undoStack.Count > 0)
+				if (Util.ControlKey && !Util.ShiftKey && Input.GetKeyDown(KeyCode.Z) && _undoStack.Count > 0)
 					Undo();
 				else if (Util.ControlKey && (Input.GetKeyDown(KeyCode.Y) || (Util.ShiftKey && Input.GetKeyDown(KeyCode.Z))) && _redoStack.Count > 0)
 					Redo();

@@ -21,6 +21,13 @@ namespace ShipBuilder
             BulletSpawnDist = Vector3.Distance(transform.position, BulletSpawn.position);
         }
 
+        public override void Update0()
+        {
+            // The targets' lead takes off this velocity, which the bullets inherit from the ship.
+            CurVelocity = Ship.rigidbody != null ? Ship.rigidbody.GetPointVelocity(BulletSpawn.position) : Vector3.zero;
+            base.Update0();
+        }
+
         protected override float GetRange()
         {
             return BulletPrefab.Range;

@@ -138,12 +138,16 @@ namespace ShipBuilder {
 					yield return new ColRow(c, r);
 		}
 
+		/// <summary>
+		/// Kept for the callers' pairs around a change; CheckCanOperate compares with what the
+		/// components were last told, since a pair nested in another (Crewable's, when a dying
+		/// part drops its crew) would hide the change from the outer pair.
+		/// </summary>
 		public void PreCheckCanOperate() {
-			_couldOperate = CanOperate;
 		}
 
 		/// <summary>
-		/// Tells the components when CanOperate differs from what PreCheckCanOperate saw.
+		/// Tells the components when CanOperate differs from what they were last told.
 		/// </summary>
 		public void CheckCanOperate() {
 			bool canOperate = CanOperate;

@@ -165,6 +165,7 @@ namespace UnityEngine {
 		internal Collider other;
 		internal ContactPoint[] points;
 		internal Vector3 relative;
+		internal bool enter;
 
 		public Rigidbody rigidbody { get { return body; } }
 		public Collider collider { get { return other; } }
@@ -172,8 +173,10 @@ namespace UnityEngine {
 		public ContactPoint[] contacts { get { return points; } }
 		/// <summary>This side's velocity minus the other's, at the contact point.</summary>
 		public Vector3 relativeVelocity { get { return relative; } }
-		/// <summary>Unity 4 member: the impact speeds summed over the contacts (the relative velocity here).</summary>
-		public Vector3 impactForceSum { get { return relative; } }
+		/// <summary>Unity 4 member: the impact speeds summed over the contacts (the relative velocity here). Only on
+		/// entering: bodies here pass through each other, where Unity's contact response would have stopped the
+		/// approach, so a contact that stays would otherwise hit again every step.</summary>
+		public Vector3 impactForceSum { get { return enter ? relative : Vector3.zero; } }
 	}
 
 	public struct RaycastHit {
@@ -372,7 +375,7 @@ namespace UnityEngine {
 			Vector2 normal = (self.Shape().C - other.Shape().C).normalized;
 			var collision = new Collision {
 				body = otherBody, other = other,
-				relative = PointVelocity(selfBody, point) - PointVelocity(otherBody, point),
+				relative = PointVelocity(selfBody, point) - PointVelocity(otherBody, point), enter = enter,
 				points = new[] { new ContactPoint { p = point, n = normal, self = self, other = other } }
 			};
 			GameObject target = selfBody != null ? selfBody.gameObject : self.gameObject;
