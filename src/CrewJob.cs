@@ -28,9 +28,6 @@ namespace ShipBuilder
 
         public CrewJob(Crewable crewable) : base(crewable.ShipPart)
         {
-            if (crewable == null)
-                throw new ArgumentNullException("crewable");
-
             _crewable = crewable;
         }
 

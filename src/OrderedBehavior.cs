@@ -25,7 +25,7 @@ namespace ShipBuilder {
 
 		/// <summary>
 		/// The controller this behavior's Start and update slots are registered with. A new scene
-		/// brings a new controller, which registers them again.
+		/// brings a new controller, and they are registered with it again.
 		/// </summary>
 		[NonSerialized] private OrderedBehaviorController _controller;
 

@@ -46,7 +46,7 @@ namespace ShipBuilder {
 		/// Copies the prefab under this object at the part's cells, turned a quarter turn
 		/// counter-clockwise per rotation, wakes it and adds it.
 		/// </summary>
-		public ShipPart InstantiatePart(ShipPart prefab, int column, int row, int rotation) {
+		public void InstantiatePart(ShipPart prefab, int column, int row, int rotation) {
 			ShipPart part = InstantiateWithoutAwakeEnable(prefab, transform);
 			foreach(ShipComponent comp in part.GetComponentsInChildren<ShipComponent>())
 				comp.Ship = Ship;
@@ -59,7 +59,6 @@ namespace ShipBuilder {
 			part.transform.localRotation = Quaternion.AngleAxis(90 * part.Rotation, new Vector3(0, 0, 1));
 			AwakeEnableInOrder(part);
 			AddPart(part);
-			return part;
 		}
 
 		/// <summary>

@@ -34,9 +34,14 @@ namespace ShipBuilder {
 		public void LateUpdate1() {
 			_searchesThisFrame = 0;
 			_traffic.Clear();
-			foreach (Person person in Ship.People)
-				if (person.WalkDirection != TrafficDirection.None)
-					GetTraffic(person.CurrentColRow)[person.WalkDirection] += Constants.Global.TrafficIncreasePerPerson;
+			foreach (Person person in Ship.People) {
+				if (person.WalkDirection == TrafficDirection.None)
+					continue;
+				TrafficInfo info;
+				if (!_traffic.TryGetValue(person.CurrentColRow, out info))
+					_traffic[person.CurrentColRow] = info = new TrafficInfo();
+				info[person.WalkDirection] += Constants.Global.TrafficIncreasePerPerson;
+			}
 		}
 
 		/// <summary>
@@ -55,13 +60,6 @@ namespace ShipBuilder {
 
 		public static bool IsInside(IntRect rect, ColRow cr) {
 			return cr.Column >= rect.Left && cr.Column < rect.Right && cr.Row >= rect.Bottom && cr.Row < rect.Top;
-		}
-
-		public TrafficInfo GetTraffic(ColRow cr) {
-			TrafficInfo info;
-			if (!_traffic.TryGetValue(cr, out info))
-				_traffic[cr] = info = new TrafficInfo();
-			return info;
 		}
 
 		/// <summary>
@@ -132,9 +130,9 @@ namespace ShipBuilder {
 		}
 
 		/// <summary>
-		/// Dijkstra over the walkable cells from the starts (each admitted even if not walkable).
-		/// Cells reach visit nearest first until it returns true. Reverse costs each step as walked
-		/// toward the starts. Returns each reached cell's previous cell.
+		/// Dijkstra over the walkable cells from the starts (each admitted even if not walkable):
+		/// each cell reached goes to visit, nearest first, until visit returns true. Reverse costs
+		/// each step as walked toward the starts. Returns each reached cell's previous cell.
 		/// </summary>
 		private Dictionary<ColRow, ColRow> Search(IEnumerable<ColRow> starts, bool reverse, Func<ColRow, bool> visit) {
 			var previous = new Dictionary<ColRow, ColRow>();

@@ -106,7 +106,6 @@ namespace ShipBuilder {
 		/// the part is alive.
 		/// </summary>
 		public void Awake0() {
-			PreCheckCanOperate();
 			OperationalHealth = MaxOperationalHealth;
 			StructuralHealth = MaxStructuralHealth;
 		}
@@ -118,11 +117,9 @@ namespace ShipBuilder {
 		}
 
 		/// <summary>
-		/// A part destroyed with Destroy leaves its ship's PartManager.
-		/// </summary>
-		/// <summary>
-		/// People still standing on the part go with it: the builder's removals of its crew are
-		/// deferred, so each of them may have picked the same person.
+		/// A part destroyed with Destroy leaves its ship's PartManager. People still standing on
+		/// the part go with it: the builder's removals of its crew are deferred, so each of them
+		/// may have picked the same person.
 		/// </summary>
 		public void OnDestroy() {
 			foreach (Person person in CurrentPeople)
@@ -139,7 +136,7 @@ namespace ShipBuilder {
 		}
 
 		/// <summary>
-		/// Kept for the callers' pairs around a change; CheckCanOperate compares with what the
+		/// Crewable calls it before a change. Nothing to do: CheckCanOperate compares with what the
 		/// components were last told, since a pair nested in another (Crewable's, when a dying
 		/// part drops its crew) would hide the change from the outer pair.
 		/// </summary>
@@ -168,7 +165,6 @@ namespace ShipBuilder {
 		internal void SetJobsEnabled(bool enabled) {
 			if (JobsEnabled == enabled)
 				return;
-			PreCheckCanOperate();
 			JobsEnabled = enabled;
 			foreach (ShipPartComponent c in Components) {
 				if (enabled)
@@ -249,7 +245,6 @@ namespace ShipBuilder {
 		public void OnDamage(int operationalDamage, int structuralDamage) {
 			if (StructuralHealth <= 0)
 				return;
-			PreCheckCanOperate();
 			bool wasAlive = IsAlive;
 			OperationalHealth = Mathf.Max(0, OperationalHealth - operationalDamage);
 			StructuralHealth = Mathf.Max(0, StructuralHealth - structuralDamage);

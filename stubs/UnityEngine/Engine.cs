@@ -39,25 +39,20 @@ namespace UnityEngine {
 		/// </summary>
 		public static void Frame() {
 			inFrame = true;
-			try { RunFrame(); }
-			finally { inFrame = false; }
-		}
-		static void RunFrame() {
 			frameCount++;
 			ticks += 5;
 			RunStarts();
 			while (fixedTicks + 6 <= ticks) {
 				fixedTicks += 6;
 				inFixed = true;
-				try { Broadcast("FixedUpdate"); Physics.Simulate(0.02f); }
-				finally { inFixed = false; }
+				Broadcast("FixedUpdate");
+				Physics.Simulate(0.02f);
+				inFixed = false;
 			}
 			RunStarts();
 			Broadcast("Update");
-			foreach (var c in routines.ToArray()) {
-				if (c.done || c.frame == frameCount || c.Waiting) continue;
-				c.Step();
-			}
+			foreach (var c in routines.ToArray())
+				if (!c.done && c.frame != frameCount) c.Step();
 			routines.RemoveAll(c => c.done);
 			Broadcast("LateUpdate");
 			DestroyPending();
@@ -66,11 +61,12 @@ namespace UnityEngine {
 			if (pendingLevel != null) { var level = pendingLevel; pendingLevel = null; Load(level); }
 			DestroyPending();
 			Input.EndFrame();
+			inFrame = false;
 		}
 
 		/// <summary>Destruction waits until after the update loop, before rendering, as in Unity.</summary>
 		static void DestroyPending() {
-			for (int n = 0; n < 100 && pendingDestroy.Count > 0; n++) {
+			while (pendingDestroy.Count > 0) {
 				var due = pendingDestroy.ToArray();
 				pendingDestroy.Clear();
 				foreach (var o in due) if (!o.destroyed) o.DestroyNow();
@@ -99,15 +95,16 @@ namespace UnityEngine {
 			DestroyRoots(true);
 			pendingDestroy.Clear(); pendingStarts.Clear(); routines.Clear();
 			ticks = fixedTicks = frameCount = 0;
-			inFixed = false;
+			inFixed = inFrame = false;
 			pendingLevel = null;
 			Input.ResetState();
-			Random.seed = 0;
+			Random.rng = new System.Random(0);
 			QuitRequested = false;
 			ErrorCount = 0;
 			Application.loadedLevelName = null;
 			Network.ResetState();
 			GUIRecord.ResetState();
+			GL.Clear();
 			Physics.ResetState();
 		}
 
@@ -134,8 +131,6 @@ namespace UnityEngine {
 		public static void SetMouseButton(int button, bool down) { Input.Set(Input.mouse, button, down); }
 		/// <summary>Screen pixels, y up.</summary>
 		public static void SetMousePosition(Vector3 position) { Input.mousePos = position; }
-		public static IReadOnlyList<KeyCode> KeysDownThisFrame { get { return Input.keys.down; } }
-		public static void SetScreenSize(int width, int height) { Screen.w = width; Screen.h = height; }
 
 		// ---- messages ----
 		static readonly Dictionary<(Type, string, int), MethodInfo> cache = new Dictionary<(Type, string, int), MethodInfo>();
@@ -165,13 +160,11 @@ namespace UnityEngine {
 
 	public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
-	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class AddComponentMenu : Attribute {
 		public AddComponentMenu(string menuName) { }
 	}
 
 	/// <summary>AddComponent adds the required component first when it is missing.</summary>
-	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
 	public sealed class RequireComponent : Attribute {
 		internal readonly Type type;
 		public RequireComponent(Type requiredComponent) { type = requiredComponent; }
@@ -181,15 +174,13 @@ namespace UnityEngine {
 		/// <summary>Seconds since Reset; inside FixedUpdate the time of that fixed step.</summary>
 		public static float time => (Engine.inFixed ? Engine.fixedTicks : Engine.ticks) / 300f;
 		/// <summary>1/60 s a frame; 0.02 s inside FixedUpdate.</summary>
-		public static float deltaTime => Engine.inFixed ? fixedDeltaTime : 1 / 60f;
-		public static float fixedDeltaTime => 0.02f;
+		public static float deltaTime => Engine.inFixed ? 0.02f : 1 / 60f;
 		public static int frameCount => Engine.frameCount;
 	}
 
 	public static class Screen {
-		internal static int w = 1024, h = 768;
-		public static int width => w;
-		public static int height => h;
+		public static int width => 1024;
+		public static int height => 768;
 	}
 
 	public static class Input {
@@ -211,9 +202,7 @@ namespace UnityEngine {
 		internal static void EndFrame() { buttons.down.Clear(); keys.down.Clear(); mouse.down.Clear(); }
 		internal static void ResetState() { axes.Clear(); buttons.Clear(); keys.Clear(); mouse.Clear(); mousePos = Vector3.zero; }
 
-		public static float GetAxis(string axisName) { float v; return axes.TryGetValue(axisName, out v) ? v : 0; }
-		public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-		public static bool GetButton(string buttonName) => buttons.held.Contains(buttonName);
+		public static float GetAxisRaw(string axisName) { float v; return axes.TryGetValue(axisName, out v) ? v : 0; }
 		public static bool GetButtonDown(string buttonName) => buttons.down.Contains(buttonName);
 		public static bool GetKey(KeyCode key) => keys.held.Contains(key);
 		public static bool GetKeyDown(KeyCode key) => keys.down.Contains(key);
@@ -262,7 +251,7 @@ namespace UnityEngine {
 		/// <summary>What the host registered under that name (Engine.RegisterResource), if of that type.</summary>
 		public static Object Load(string path, Type systemTypeInstance) {
 			Object o;
-			return Engine.resources.TryGetValue(path, out o) && o != null && systemTypeInstance.IsInstanceOfType(o) ? o : null;
+			return Engine.resources.TryGetValue(path, out o) && systemTypeInstance.IsInstanceOfType(o) ? o : null;
 		}
 	}
 }

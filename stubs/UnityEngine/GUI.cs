@@ -19,23 +19,14 @@ namespace UnityEngine {
 		public Vector2 mousePosition { get; internal set; }
 	}
 
-	/// <summary>Only the name matters here ("Button" toggles look like buttons; the layout is the same).</summary>
+	/// <summary>The scripts only name a style ("Button"); nothing is drawn, so it changes nothing.</summary>
 	public class GUIStyle {
-		public string name;
-
-		public GUIStyle(string name) { this.name = name; }
-
-		public static implicit operator GUIStyle(string str) { return new GUIStyle(str); }
+		public static implicit operator GUIStyle(string name) { return new GUIStyle(); }
 	}
 
 	public class GUILayoutOption {
-		internal readonly string Kind;
-		internal readonly float Value;
-
-		internal GUILayoutOption(string kind, float value) {
-			Kind = kind;
-			Value = value;
-		}
+		internal string Kind;
+		internal float Value;
 	}
 
 	/// <summary>One recorded control. Rect is in GUI coordinates (pixels, y down from the screen top).</summary>
@@ -55,41 +46,32 @@ namespace UnityEngine {
 
 		/// <summary>
 		/// On the next frame's first OnGUI pass, the first enabled Button or Toggle with this caption
-		/// returns true (a toggle its flipped value). False if no such control was in LastPass.
+		/// returns true (a toggle its flipped value).
 		/// </summary>
-		public static bool QueueClick(string caption) {
-			_click = caption;
-			return Find(c => (c.Kind == "Button" || c.Kind == "Toggle") && c.Caption == caption);
-		}
+		public static void QueueClick(string caption) { _click = caption; }
 
-		/// <summary>The next frame's first enabled TextField returns this. False if LastPass had none.</summary>
-		public static bool QueueText(string text) {
-			_text = text;
-			return Find(c => c.Kind == "TextField");
-		}
+		/// <summary>The next frame's first enabled TextField returns this.</summary>
+		public static void QueueText(string text) { _text = text; }
 
 		/// <summary>
 		/// Called once per frame by Engine.Frame: a keyDown pass for each key that went down this
 		/// frame, then the repaint pass, which is recorded.
 		/// </summary>
 		internal static void RunOnGUI() {
-			foreach (KeyCode key in new List<KeyCode>(Engine.KeysDownThisFrame))
+			foreach (KeyCode key in Input.keys.down.ToArray())
 				Pass(EventType.keyDown, key);
 			_lastPass = Pass(EventType.repaint, default(KeyCode));
 		}
 
 		internal static void ResetState() {
 			_lastPass = new List<GUIControl>();
-			_pass = null;
 			_click = _text = null;
 			Event.current = new Event();
-			Camera.ResetState();
 		}
 
 		/// <summary>Records a control; true if it takes the queued click.</summary>
 		internal static bool Add(string kind, string caption, Rect rect, bool on = false, string text = null) {
-			if (_pass != null)
-				_pass.Add(new GUIControl { Kind = kind, Caption = caption ?? "", Enabled = GUI.enabled, Rect = rect, On = on, Text = text });
+			_pass.Add(new GUIControl { Kind = kind, Caption = caption ?? "", Enabled = GUI.enabled, Rect = rect, On = on, Text = text });
 			if (_click == null || _click != caption || !GUI.enabled || (kind != "Button" && kind != "Toggle"))
 				return false;
 			_click = null;
@@ -118,13 +100,6 @@ namespace UnityEngine {
 			return pass;
 		}
 
-		private static bool Find(Predicate<GUIControl> match) {
-			foreach (GUIControl c in _lastPass)
-				if (match(c))
-					return true;
-			return false;
-		}
-
 		private static List<GUIControl> _lastPass = new List<GUIControl>();
 		private static List<GUIControl> _pass;
 		private static string _click, _text;
@@ -139,19 +114,19 @@ namespace UnityEngine {
 	}
 
 	public static class GUILayout {
-		public static void Label(string text, params GUILayoutOption[] options) {
-			GUIRecord.Add("Label", text, GUILayoutUtility.Next(GUILayoutUtility.TextSize(text), options));
+		public static void Label(string text) {
+			GUIRecord.Add("Label", text, GUILayoutUtility.Next(GUILayoutUtility.TextSize(text)));
 		}
 
 		public static bool Button(string text, params GUILayoutOption[] options) {
 			return GUIRecord.Add("Button", text, GUILayoutUtility.Next(GUILayoutUtility.TextSize(text), options));
 		}
 
-		public static string TextField(string text, params GUILayoutOption[] options) {
+		public static string TextField(string text) {
 			text = GUIRecord.TakeText() ?? text ?? "";
 			Vector2 size = GUILayoutUtility.TextSize(text);
 			size.x = Mathf.Max(size.x, GUILayoutUtility.MinFieldWidth);
-			GUIRecord.Add("TextField", text, GUILayoutUtility.Next(size, options), false, text);
+			GUIRecord.Add("TextField", text, GUILayoutUtility.Next(size), false, text);
 			return text;
 		}
 
@@ -165,24 +140,22 @@ namespace UnityEngine {
 
 		public static void BeginArea(Rect screenRect) { GUILayoutUtility.BeginArea(screenRect); }
 		public static void EndArea() { GUILayoutUtility.EndArea(); }
-		public static void BeginHorizontal(params GUILayoutOption[] options) { GUILayoutUtility.BeginGroup(true, 0, options); }
+		public static void BeginHorizontal() { GUILayoutUtility.BeginGroup(true, 0); }
 		public static void EndHorizontal() { GUILayoutUtility.EndGroup(); }
 
 		/// <summary>Nothing scrolls by itself: the position comes back as given and offsets the content.</summary>
-		public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) {
-			return BeginScrollView(scrollPosition, false, false, options);
-		}
+		public static Vector2 BeginScrollView(Vector2 scrollPosition) { return BeginScrollView(scrollPosition, false, false); }
 
-		public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) {
-			GUILayoutUtility.BeginGroup(false, alwaysShowVertical ? GUILayoutUtility.ScrollbarWidth : 0, options, scrollPosition);
+		public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical) {
+			GUILayoutUtility.BeginGroup(false, alwaysShowVertical ? GUILayoutUtility.ScrollbarWidth : 0, scrollPosition);
 			return scrollPosition;
 		}
 
 		public static void EndScrollView() { GUILayoutUtility.EndGroup(); }
 
-		public static GUILayoutOption Width(float width) { return new GUILayoutOption("Width", width); }
-		public static GUILayoutOption MaxWidth(float maxWidth) { return new GUILayoutOption("MaxWidth", maxWidth); }
-		public static GUILayoutOption MaxHeight(float maxHeight) { return new GUILayoutOption("MaxHeight", maxHeight); }
+		public static GUILayoutOption Width(float width) { return new GUILayoutOption { Kind = "Width", Value = width }; }
+		public static GUILayoutOption MaxWidth(float maxWidth) { return new GUILayoutOption { Kind = "MaxWidth", Value = maxWidth }; }
+		public static GUILayoutOption MaxHeight(float maxHeight) { return new GUILayoutOption { Kind = "MaxHeight", Value = maxHeight }; }
 
 		private static bool Toggle(bool value, string caption, Vector2 size, GUILayoutOption[] options) {
 			bool clicked = GUIRecord.Add("Toggle", caption, GUILayoutUtility.Next(size, options), value);
@@ -218,7 +191,7 @@ namespace UnityEngine {
 		}
 
 		/// <summary>The rect for the next control of natural size <paramref name="size"/>.</summary>
-		internal static Rect Next(Vector2 size, GUILayoutOption[] options) {
+		internal static Rect Next(Vector2 size, params GUILayoutOption[] options) {
 			Group g = Top;
 			float width = g.Horizontal ? size.x : g.Width, height = size.y;
 			foreach (GUILayoutOption o in options) {
@@ -243,13 +216,9 @@ namespace UnityEngine {
 		}
 
 		/// <summary>A group starts where the parent's next control would; a scroll offset shifts its content.</summary>
-		internal static void BeginGroup(bool horizontal, float reserve, GUILayoutOption[] options, Vector2 scroll = default(Vector2)) {
+		internal static void BeginGroup(bool horizontal, float reserve, Vector2 scroll = default(Vector2)) {
 			Group p = Top;
 			float width = p.Horizontal ? p.Width - p.Used : p.Width;
-			foreach (GUILayoutOption o in options) {
-				if (o.Kind == "Width") width = o.Value;
-				if (o.Kind == "MaxWidth") width = Mathf.Min(width, o.Value);
-			}
 			float x = p.Horizontal ? p.X + p.Used : p.X, y = p.Horizontal ? p.Y : p.Y + p.Used;
 			_groups.Push(new Group { Horizontal = horizontal, X = x - scroll.x, Y = y - scroll.y, StartX = x, StartY = y, Width = width - reserve });
 		}
@@ -269,13 +238,7 @@ namespace UnityEngine {
 			g.Cross = Mathf.Max(g.Cross, g.Horizontal ? height : width);
 		}
 
-		private static Group Top {
-			get {
-				if (_groups.Count == 0)
-					BeginPass();
-				return _groups.Peek();
-			}
-		}
+		private static Group Top { get { return _groups.Peek(); } }
 
 		private class Group {
 			public bool Horizontal, IsArea;

@@ -9,7 +9,6 @@ namespace UnityEngine {
 		internal bool activeFlag = true, keep, asset;
 		readonly Transform _transform;
 
-		public GameObject() : this("New Game Object") { }
 		public GameObject(string name) {
 			_name = name;
 			_transform = new Transform { go = this };
@@ -20,7 +19,6 @@ namespace UnityEngine {
 		public int layer { get; set; }
 		public string tag { get; set; } = "Untagged";
 		public Transform transform { get { return _transform; } }
-		public bool activeSelf { get { return activeFlag; } }
 		/// <summary>False for prefabs (Engine.NewPrefab) and everything under them.</summary>
 		public bool activeInHierarchy { get { return !destroyed && ActiveChain && !_transform.root.go.asset; } }
 		/// <summary>This and every parent active (prefabs included).</summary>
@@ -46,7 +44,7 @@ namespace UnityEngine {
 		/// <summary>Adds what [RequireComponent] asks for first; Awake and OnEnable at once when active.</summary>
 		public Component AddComponent(Type type) {
 			foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-				if (rc.type != null && !rc.type.IsAssignableFrom(type) && GetComponent(rc.type) == null) AddComponent(rc.type);
+				if (!rc.type.IsAssignableFrom(type) && GetComponent(rc.type) == null) AddComponent(rc.type);
 			var c = (Component)Activator.CreateInstance(type, true);
 			c.go = this;
 			comps.Add(c);
@@ -60,19 +58,15 @@ namespace UnityEngine {
 			return null;
 		}
 		public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-		public T[] GetComponents<T>() => comps.FindAll(c => c is T).ConvertAll(c => (T)(object)c).ToArray();
 
-		/// <summary>This object's and its descendants' components; those of inactive objects only when asked.</summary>
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) {
-			var r = new List<Component>();
+		/// <summary>This object's and its descendants' components, but not those of inactive objects.</summary>
+		public T[] GetComponentsInChildren<T>() {
+			var r = new List<T>();
 			foreach (var g in Tree())
-				if (includeInactive || g.ActiveChain)
-					foreach (var c in g.comps) if (type.IsInstanceOfType(c)) r.Add(c);
+				if (g.ActiveChain)
+					foreach (var c in g.comps) if (c is T) r.Add((T)(object)c);
 			return r.ToArray();
 		}
-		public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
-			Array.ConvertAll(GetComponentsInChildren(typeof(T), includeInactive), c => (T)(object)c);
-		public T GetComponentInChildren<T>() { var a = GetComponentsInChildren<T>(); return a.Length > 0 ? a[0] : default(T); }
 
 		/// <summary>
 		/// Calls the method by name (with value, or without parameters) on every MonoBehaviour of this
@@ -88,10 +82,7 @@ namespace UnityEngine {
 		internal override void DestroyNow() {
 			var tree = Tree();
 			foreach (var g in tree)
-				foreach (var c in g.comps.ToArray()) {
-					var b = c as Behaviour;
-					if (b != null && b.live) { b.live = false; Engine.Send(b, "OnDisable"); }
-				}
+				foreach (var c in g.comps.ToArray()) (c as Behaviour)?.Disable();
 			foreach (var g in tree)
 				foreach (var c in g.comps.ToArray()) {
 					var b = c as Behaviour;

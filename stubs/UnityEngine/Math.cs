@@ -2,7 +2,6 @@
 // written from their calls. Vector2, Vector3, Quaternion, Matrix4x4, Mathf, Rect, Color, Random.
 using System;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 
 namespace UnityEngine {
 	public struct Vector2 {
@@ -104,7 +103,6 @@ namespace UnityEngine {
 				bool lockd = Math.Abs(m12) >= 0.999999;
 				return new Vector3(Deg(ex), Deg(lockd ? Math.Atan2(-m20, m00) : Math.Atan2(m02, m22)), lockd ? 0 : Deg(Math.Atan2(m10, m11)));
 			}
-			set { this = Euler(value); }
 		}
 		static float Deg(double rad) {
 			float d = (float)(rad * 180 / Math.PI) % 360;
@@ -116,60 +114,13 @@ namespace UnityEngine {
 	/// <summary>mRC is row R, column C; points are column vectors (M * p).</summary>
 	public struct Matrix4x4 {
 		public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-		public float this[int row, int column] {
-			get { return Unsafe.Add(ref m00, Index(row, column)); }
-			set { Unsafe.Add(ref m00, Index(row, column)) = value; }
-		}
-		static int Index(int r, int c) {
-			if ((uint)r > 3 || (uint)c > 3) throw new IndexOutOfRangeException();
-			return r * 4 + c;
-		}
 		public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) {
-			var r = new Matrix4x4();
-			for (int i = 0; i < 16; i++) {
-				int row = i / 4, col = i % 4;
-				r[row, col] = a[row, 0] * b[0, col] + a[row, 1] * b[1, col] + a[row, 2] * b[2, col] + a[row, 3] * b[3, col];
-			}
-			return r;
-		}
-		/// <summary>Projective: divides by w.</summary>
-		public Vector3 MultiplyPoint(Vector3 p) {
-			float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-			return w != 0 ? MultiplyPoint3x4(p) / w : MultiplyPoint3x4(p);
-		}
-		public Vector3 MultiplyPoint3x4(Vector3 p) =>
-			new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-		/// <summary>Gauss-Jordan; a singular matrix gives zero.</summary>
-		public Matrix4x4 inverse {
-			get {
-				var a = new double[4, 8];
-				for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = this[i, j]; a[i, 4 + i] = 1; }
-				for (int c = 0; c < 4; c++) {
-					int p = c;
-					for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-					if (Math.Abs(a[p, c]) < 1e-12) return new Matrix4x4();
-					for (int j = 0; j < 8; j++) { var t = a[c, j]; a[c, j] = a[p, j]; a[p, j] = t; }
-					double pv = a[c, c];
-					for (int j = 0; j < 8; j++) a[c, j] /= pv;
-					for (int r = 0; r < 4; r++)
-						if (r != c) { double f = a[r, c]; for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j]; }
-				}
-				var m = new Matrix4x4();
-				for (int i = 0; i < 16; i++) m[i / 4, i % 4] = (float)a[i / 4, 4 + i % 4];
-				return m;
-			}
-		}
 		/// <summary>Translation * rotation * scale.</summary>
 		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) {
 			Vector3 cx = q * new Vector3(s.x, 0, 0), cy = q * new Vector3(0, s.y, 0), cz = q * new Vector3(0, 0, s.z);
 			return new Matrix4x4 { m00 = cx.x, m10 = cx.y, m20 = cx.z, m01 = cy.x, m11 = cy.y, m21 = cy.z,
 				m02 = cz.x, m12 = cz.y, m22 = cz.z, m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1 };
 		}
-		/// <summary>OpenGL-style, to -1..1 clip space.</summary>
-		public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar) =>
-			new Matrix4x4 { m00 = 2 / (right - left), m03 = -(right + left) / (right - left), m11 = 2 / (top - bottom),
-				m13 = -(top + bottom) / (top - bottom), m22 = -2 / (zFar - zNear), m23 = -(zFar + zNear) / (zFar - zNear), m33 = 1 };
 		/// <summary>OpenGL-style; fov is the vertical angle in degrees.</summary>
 		public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar) {
 			float f = 1 / (float)Math.Tan(fov * Mathf.Deg2Rad / 2);
@@ -189,10 +140,6 @@ namespace UnityEngine {
 		public static int Min(int a, int b) => a < b ? a : b;
 		public static float Max(float a, float b) => a > b ? a : b;
 		public static int Max(int a, int b) => a > b ? a : b;
-		public static int FloorToInt(float f) => (int)Math.Floor(f);
-		public static int RoundToInt(float f) => (int)Math.Round(f);
-		public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-		public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
 		public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
 		/// <summary>t clamped to 0..1.</summary>
 		public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
@@ -207,10 +154,9 @@ namespace UnityEngine {
 		}
 		/// <summary>The shortest signed difference, -180..180.</summary>
 		public static float DeltaAngle(float current, float target) {
-			float d = Repeat(target - current, 360);
+			float t = target - current, d = t - (float)Math.Floor(t / 360) * 360;
 			return d > 180 ? d - 360 : d;
 		}
-		public static float Repeat(float t, float length) => t - (float)Math.Floor(t / length) * length;
 	}
 
 	public struct Rect {
@@ -228,24 +174,17 @@ namespace UnityEngine {
 	public struct Color {
 		public float r, g, b, a;
 		public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-		public Color(float r, float g, float b) : this(r, g, b, 1) { }
-		public static Color red => new Color(1, 0, 0);
-		public static Color green => new Color(0, 1, 0);
-		public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-		public static Color white => new Color(1, 1, 1);
-		public static Color black => new Color(0, 0, 0);
+		public static Color red => new Color(1, 0, 0, 1);
+		public static Color white => new Color(1, 1, 1, 1);
+		public static Color black => new Color(0, 0, 0, 1);
 	}
 
-	/// <summary>Seedable and deterministic; Engine.Reset sets seed 0.</summary>
+	/// <summary>Deterministic: Engine.Reset starts it again from seed 0.</summary>
 	public static class Random {
-		static System.Random _rng = new System.Random(0);
-		static int _seed;
-		public static int seed { get { return _seed; } set { _seed = value; _rng = new System.Random(value); } }
-		/// <summary>0..1, both ends included.</summary>
-		public static float value => _rng.Next(0, (1 << 24) + 1) / (float)(1 << 24);
+		internal static System.Random rng = new System.Random(0);
 		/// <summary>min..max, both ends included.</summary>
-		public static float Range(float min, float max) => min + (max - min) * value;
+		public static float Range(float min, float max) => min + (max - min) * (rng.Next(0, (1 << 24) + 1) / (float)(1 << 24));
 		/// <summary>min..max-1: the upper bound is excluded; min when max &lt;= min.</summary>
-		public static int Range(int min, int max) => max > min ? _rng.Next(min, max) : min;
+		public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
 	}
 }

@@ -36,9 +36,10 @@ namespace UnityEngine {
 
 		/// <summary>Keeps the object's root through Application.LoadLevel.</summary>
 		public static void DontDestroyOnLoad(Object target) {
-			var g = target as GameObject ?? (target is Component ? ((Component)target).go : null);
+			var g = GameObjectOf(target);
 			if (!Dead(g)) g.transform.root.go.keep = true;
 		}
+		static GameObject GameObjectOf(Object o) => o as GameObject ?? (o as Component)?.go;
 
 		/// <summary>Live GameObjects and components of the type whose GameObject is active in hierarchy.</summary>
 		public static Object[] FindObjectsOfType(Type type) {
@@ -57,14 +58,7 @@ namespace UnityEngine {
 		static Object Clone(Object original, Vector3? pos, Quaternion? rot) {
 			if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
 			var map = new Dictionary<Object, Object>();
-			var src = original as GameObject ?? (original is Component ? ((Component)original).go : null);
-			if (src == null) {
-				var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-				map[original] = copy;
-				CopyFields(original, copy, map, 0);
-				copy.name = original.name + "(Clone)";
-				return copy;
-			}
+			var src = GameObjectOf(original);
 			var root = CloneTree(src, map);
 			root._name = src._name + "(Clone)";
 			root.transform.lp = pos ?? src.transform.position;

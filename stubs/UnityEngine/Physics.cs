@@ -26,13 +26,13 @@ namespace UnityEngine {
 		float _torque;
 
 		/// <summary>Local centre of mass: the area-weighted centre of the attached solid colliders.</summary>
-		public Vector3 centerOfMass { get { Vector3 inertia; return MassShape(out inertia); } }
+		public Vector3 centerOfMass => MassShape(out _);
 
 		public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
 
 		/// <summary>Inertia about the centre of mass, the mass spread over the colliders as flat plates in the
 		/// body's XY plane (so z = x + y). A body without solid colliders gets (1, 1, 1).</summary>
-		public Vector3 inertiaTensor { get { Vector3 inertia; MassShape(out inertia); return inertia; } }
+		public Vector3 inertiaTensor { get { MassShape(out var inertia); return inertia; } }
 
 		public void AddForceAtPosition(Vector3 force, Vector3 position) {
 			Vector3 r = position - worldCenterOfMass;
@@ -85,8 +85,7 @@ namespace UnityEngine {
 
 		internal void Step(float dt) {
 			if (!isKinematic) {
-				Vector3 inertia;
-				Vector3 com = MassShape(out inertia);
+				Vector3 com = MassShape(out var inertia);
 				if (mass > 0) velocity += _force * (dt / mass);
 				if (inertia.z > 0) angularVelocity.z += _torque * dt / inertia.z;
 				velocity *= 1 / (1 + drag * dt);
@@ -150,42 +149,27 @@ namespace UnityEngine {
 	}
 
 	public struct ContactPoint {
-		internal Vector3 p, n;
-		internal Collider self, other;
-		public Vector3 point { get { return p; } }
-		/// <summary>Points from the other collider's centre toward this one's.</summary>
-		public Vector3 normal { get { return n; } }
-		public Collider thisCollider { get { return self; } }
-		public Collider otherCollider { get { return other; } }
+		public Vector3 point { get; internal set; }
+		public Collider thisCollider { get; internal set; }
 	}
 
 	/// <summary>A contact seen from one side: the members name the other side. One contact per collider pair.</summary>
 	public class Collision {
-		internal Rigidbody body;
 		internal Collider other;
-		internal ContactPoint[] points;
-		internal Vector3 relative;
-		internal bool enter;
-
-		public Rigidbody rigidbody { get { return body; } }
-		public Collider collider { get { return other; } }
-		public GameObject gameObject { get { return body != null ? body.gameObject : other.gameObject; } }
-		public ContactPoint[] contacts { get { return points; } }
-		/// <summary>This side's velocity minus the other's, at the contact point.</summary>
-		public Vector3 relativeVelocity { get { return relative; } }
-		/// <summary>Unity 4 member: the impact speeds summed over the contacts (the relative velocity here). Only on
-		/// entering: bodies here pass through each other, where Unity's contact response would have stopped the
-		/// approach, so a contact that stays would otherwise hit again every step.</summary>
-		public Vector3 impactForceSum { get { return enter ? relative : Vector3.zero; } }
+		public Rigidbody rigidbody { get; internal set; }
+		public GameObject gameObject { get { return rigidbody != null ? rigidbody.gameObject : other.gameObject; } }
+		public ContactPoint[] contacts { get; internal set; }
+		/// <summary>Unity 4 member: the impact speeds summed over the contacts (this side's velocity minus the
+		/// other's at the contact point). Only on entering: bodies here pass through each other, where Unity's
+		/// contact response would have stopped the approach, so a contact that stays would otherwise hit again
+		/// every step.</summary>
+		public Vector3 impactForceSum { get; internal set; }
 	}
 
 	public struct RaycastHit {
 		public float distance { get; internal set; }
 		public Vector3 point { get; internal set; }
-		public Vector3 normal { get; internal set; }
 		public Collider collider { get; internal set; }
-		public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
-		public Transform transform { get { Rigidbody r = rigidbody; return r != null ? r.transform : collider.transform; } }
 	}
 
 	public static class Physics {
@@ -222,16 +206,14 @@ namespace UnityEngine {
 			}
 
 			/// <summary>Entry distance of the ray o + d*t (t >= 0); a ray starting inside does not hit, as in Unity.</summary>
-			public bool Ray(Vector2 o, Vector2 d, out float t, out Vector2 n) {
+			public bool Ray(Vector2 o, Vector2 d, out float t) {
 				t = 0;
-				n = Vector2.zero;
 				if (Contains(o)) return false;
 				if (P == null) {
 					Vector2 m = o - C;
 					float b = Dot(m, d), dd = Dot(d, d), disc = b * b - dd * (Dot(m, m) - R * R);
 					if (disc < 0 || b > 0) return false;
 					t = (-b - MathF.Sqrt(disc)) / dd;
-					n = (o + d * t - C).normalized;
 					return true;
 				}
 				float w = Winding, tOut = float.PositiveInfinity;
@@ -242,7 +224,7 @@ namespace UnityEngine {
 					if (den == 0) {
 						if (num < 0) return false;
 					} else if (den < 0) {
-						if (num / den >= t) { t = num / den; n = edgeNormal.normalized; entered = true; }
+						if (num / den >= t) { t = num / den; entered = true; }
 					} else tOut = Math.Min(tOut, num / den);
 				}
 				return entered && t <= tOut;
@@ -303,26 +285,22 @@ namespace UnityEngine {
 			bool found = false;
 			foreach (Collider c in InMask(layerMask)) {
 				float t;
-				Vector2 n;
-				if (!c.Shape().Ray(origin, d, out t, out n) || t > maxDistance || (found && t >= hitInfo.distance)) continue;
-				hitInfo = new RaycastHit { distance = t, point = origin + dir * t, normal = n, collider = c };
+				if (!c.Shape().Ray(origin, d, out t) || t > maxDistance || (found && t >= hitInfo.distance)) continue;
+				hitInfo = new RaycastHit { distance = t, point = origin + dir * t, collider = c };
 				found = true;
 			}
 			return found;
 		}
 
 		public static bool Linecast(Vector3 start, Vector3 end, int layerMask) {
-			RaycastHit hit;
-			return Raycast(start, end - start, out hit, (end - start).magnitude, layerMask);
+			return Raycast(start, end - start, out _, (end - start).magnitude, layerMask);
 		}
 
 		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) {
 			var probe = new Shape { C = position, R = radius };
 			var found = new List<Collider>();
-			foreach (Collider c in InMask(layerMask)) {
-				Vector2 p;
-				if (Contact(probe, c.Shape(), out p)) found.Add(c);
-			}
+			foreach (Collider c in InMask(layerMask))
+				if (Contact(probe, c.Shape(), out _)) found.Add(c);
 			return found.ToArray();
 		}
 
@@ -372,11 +350,10 @@ namespace UnityEngine {
 				return;
 			}
 			var point = new Vector3(p.x, p.y, self.transform.position.z);
-			Vector2 normal = (self.Shape().C - other.Shape().C).normalized;
 			var collision = new Collision {
-				body = otherBody, other = other,
-				relative = PointVelocity(selfBody, point) - PointVelocity(otherBody, point), enter = enter,
-				points = new[] { new ContactPoint { p = point, n = normal, self = self, other = other } }
+				rigidbody = otherBody, other = other,
+				impactForceSum = enter ? PointVelocity(selfBody, point) - PointVelocity(otherBody, point) : Vector3.zero,
+				contacts = new[] { new ContactPoint { point = point, thisCollider = self } }
 			};
 			GameObject target = selfBody != null ? selfBody.gameObject : self.gameObject;
 			target.SendMessage(enter ? "OnCollisionEnter" : "OnCollisionStay", collision, SendMessageOptions.DontRequireReceiver);

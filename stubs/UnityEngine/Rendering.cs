@@ -39,7 +39,12 @@ namespace UnityEngine {
 
 		/// <summary>World to camera space; camera space looks down -z (OpenGL convention, as Unity).</summary>
 		public Matrix4x4 worldToCameraMatrix {
-			get { return Matrix4x4.TRS(transform.position, transform.rotation, new Vector3(1, 1, -1)).inverse; }
+			get {
+				Quaternion inverse = Quaternion.Inverse(transform.rotation);
+				Matrix4x4 m = Matrix4x4.TRS(inverse * -transform.position, inverse, Vector3.one);
+				m.m20 = -m.m20; m.m21 = -m.m21; m.m22 = -m.m22; m.m23 = -m.m23;
+				return m;
+			}
 		}
 
 		/// <summary>Viewport point (0..1 on x and y, z = distance) to world space.</summary>
@@ -66,18 +71,13 @@ namespace UnityEngine {
 		internal static void RenderAll() {
 			GL.Clear();
 			foreach (Camera cam in FindObjectsOfType<Camera>()) {
-				if (cam == null || !cam.enabled)
+				if (!cam.enabled)
 					continue;
 				current = cam;
 				cam.gameObject.SendMessage("OnPreRender", null, SendMessageOptions.DontRequireReceiver);
 				cam.gameObject.SendMessage("OnPostRender", null, SendMessageOptions.DontRequireReceiver);
 			}
 			current = null;
-		}
-
-		internal static void ResetState() {
-			current = null;
-			GL.Clear();
 		}
 
 		private float PixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
@@ -103,33 +103,22 @@ namespace UnityEngine {
 
 		public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
 
-		public static void PushMatrix() { _stack.Push(new[] { _projection, modelview }); }
-
-		public static void PopMatrix() {
-			if (_stack.Count == 0)
-				return;
-			Matrix4x4[] saved = _stack.Pop();
-			_projection = saved[0];
-			modelview = saved[1];
-		}
-
-		/// <summary>Maps 0..1 on x and y to the viewport.</summary>
-		public static void LoadOrtho() { _projection = Matrix4x4.Ortho(0, 1, 0, 1, -1, 100); }
+		public static void PushMatrix() { _stack.Push(modelview); }
+		public static void PopMatrix() { modelview = _stack.Pop(); }
 		public static void LoadIdentity() { modelview = Matrix4x4.identity; }
-		public static void LoadProjectionMatrix(Matrix4x4 mat) { _projection = mat; }
+
+		/// <summary>The projection only matters to a real renderer (and Unity has no getter for it).</summary>
+		public static void LoadOrtho() { }
+		public static void LoadProjectionMatrix(Matrix4x4 mat) { }
 
 		public static void Begin(int mode) { _open = new GLPrimitive { Mode = mode }; }
 
 		public static void End() {
-			if (_open != null)
-				_recorded.Add(_open);
+			_recorded.Add(_open);
 			_open = null;
 		}
 
-		public static void Vertex(Vector3 v) {
-			if (_open != null)
-				_open.Vertices.Add(v);
-		}
+		public static void Vertex(Vector3 v) { _open.Vertices.Add(v); }
 
 		public static void Vertex3(float x, float y, float z) { Vertex(new Vector3(x, y, z)); }
 
@@ -140,12 +129,11 @@ namespace UnityEngine {
 			_recorded.Clear();
 			_stack.Clear();
 			_open = null;
-			_projection = modelview = Matrix4x4.identity;
+			modelview = Matrix4x4.identity;
 		}
 
 		private static readonly List<GLPrimitive> _recorded = new List<GLPrimitive>();
-		private static readonly Stack<Matrix4x4[]> _stack = new Stack<Matrix4x4[]>();
-		private static Matrix4x4 _projection = Matrix4x4.identity;
+		private static readonly Stack<Matrix4x4> _stack = new Stack<Matrix4x4>();
 		private static GLPrimitive _open;
 	}
 
@@ -200,7 +188,6 @@ namespace UnityEngine {
 				}
 				return _material;
 			}
-			set { sharedMaterial = value; }
 		}
 
 		private Material _material;

@@ -10,27 +10,25 @@ namespace UnityEngine {
 		internal readonly List<Transform> children = new List<Transform>();
 
 		/// <summary>Setting it keeps the world position, rotation and (approximately) scale.</summary>
-		public Transform parent { get { return parentT; } set { SetParent(value, true); } }
-		public void SetParent(Transform p, bool worldPositionStays = true) {
-			if (ReferenceEquals(p, parentT)) return;
-			for (var a = p; (object)a != null; a = a.parentT) if (ReferenceEquals(a, this)) return;
-			Vector3 wp = position, ws = lossyScale;
-			Quaternion wr = rotation;
-			if ((object)parentT != null) parentT.children.Remove(this);
-			parentT = p;
-			if ((object)p != null) p.children.Add(this);
-			if (worldPositionStays) {
+		public Transform parent {
+			get { return parentT; }
+			set {
+				if (ReferenceEquals(value, parentT)) return;
+				Vector3 wp = position, ws = lossyScale;
+				Quaternion wr = rotation;
+				if ((object)parentT != null) parentT.children.Remove(this);
+				parentT = value;
+				if ((object)value != null) value.children.Add(this);
 				position = wp; rotation = wr;
-				if ((object)p != null) { var s = p.lossyScale; ws = new Vector3(Div(ws.x, s.x), Div(ws.y, s.y), Div(ws.z, s.z)); }
+				if ((object)value != null) { var s = value.lossyScale; ws = new Vector3(Div(ws.x, s.x), Div(ws.y, s.y), Div(ws.z, s.z)); }
 				ls = ws;
+				go.Refresh();
 			}
-			go.Refresh();
 		}
 		static float Div(float a, float b) { return b != 0 ? a / b : a; }
 
 		public Transform root { get { var t = this; while ((object)t.parentT != null) t = t.parentT; return t; } }
 		public int childCount => children.Count;
-		public Transform GetChild(int index) => children[index];
 
 		public Vector3 localPosition { get { return lp; } set { lp = value; } }
 		public Quaternion localRotation { get { return lr; } set { lr = value; } }
@@ -45,7 +43,7 @@ namespace UnityEngine {
 			get { return (object)parentT == null ? lr : parentT.rotation * lr; }
 			set { lr = (object)parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value; }
 		}
-		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+		public Vector3 eulerAngles => rotation.eulerAngles;
 		public Vector3 lossyScale => (object)parentT == null ? ls : Vector3.Scale(parentT.lossyScale, ls);
 
 		/// <summary>A point in this transform's local space to world space.</summary>

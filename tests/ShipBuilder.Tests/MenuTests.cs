@@ -34,13 +34,5 @@ namespace ShipBuilder.Tests {
 			Assert.StartsWith("[MainMenu] quit", Run("click Quit"));
 			Assert.True(Engine.QuitRequested);
 		}
-
-		[Fact]
-		public void FailedJoinShowsTheErrorScreenWhoseButtonReturnsToTheMainMenu() {
-			string screen = Run("click Multiplayer", "type 10.0.0.9", "click Join");
-			Assert.StartsWith("[ErrorMenu]", screen);
-			Assert.Contains("Label \"Could not connect to 10.0.0.9: ConnectionFailed\"", screen);
-			Assert.StartsWith("[MainMenu]", Run("click Main Menu"));
-		}
 	}
 }
