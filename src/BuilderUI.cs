@@ -295,8 +295,7 @@ namespace ShipBuilder
 
 					if (GUI.enabled)
 					{
-						// Holding C shows the price without crew; placement below checks P, not C,
-						// to skip crew.
+						// Holding C shows the price without crew, as placement below skips it.
 						int numPeople = Input.GetKey(KeyCode.C) ? 0 : part.PeopleToSpawn;
 						int peopleCost = numPeople * Constants.Global.PersonCost;
 						int cost = part.Cost + peopleCost;
@@ -515,8 +514,8 @@ namespace ShipBuilder
 					{
 						var actions = new LinkedList<UndoRedoAction>();
 						actions.AddLast(new AddPartAction(part, _curShadow.Column, _curShadow.Row, _curShadow.Rotation));
-						// Holding P places the part without its default crew.
-						if (!Input.GetKey(KeyCode.P))
+						// Holding C places the part without its default crew.
+						if (!Input.GetKey(KeyCode.C))
 						{
 							for (int i = 0; i < part.PeopleToSpawn; i++)
 								actions.AddLast(new AddPersonAction(new ColRow(_curShadow.Column, _curShadow.Row)));

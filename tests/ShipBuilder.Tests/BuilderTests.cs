@@ -31,7 +31,7 @@ namespace ShipBuilder.Tests {
 		}
 
 		[Fact]
-		public void PlacesPartsWithTheirCrewUnlessPIsHeld() {
+		public void PlacesPartsWithTheirCrewUnlessCIsHeld() {
 			Assert.Contains("Toggle \"Hull\" [disabled]", Run("click Builder"));
 			Assert.Equal("'Hull' is disabled\n", Run("click Hull"));
 
@@ -40,7 +40,7 @@ namespace ShipBuilder.Tests {
 
 			Run("click Supply", "cell 2 0", "press left");
 			Assert.Equal(1, People(2, 0));
-			Run("hold P", "cell 2 1", "press left", "release P");
+			Run("hold C", "cell 2 1", "press left", "release C");
 			Assert.Equal(0, People(2, 1));
 			Assert.Equal(3, Ship.Parts.Count);
 			Assert.Equal(3, Ship.People.Count);

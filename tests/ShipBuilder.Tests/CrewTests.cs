@@ -10,7 +10,7 @@ namespace ShipBuilder.Tests {
 	public class CrewTests : HostTest {
 		// Cockpit at (0,0) (2x2), Hull at (2,0), a Beam Turret at (3,0) placed without its crew.
 		private static readonly string[] FarTurret = { "click Builder", "cell 0 0", "press left", "click Hull", "cell 2 0", "press left",
-			"click Weapons", "click Beam Turret", "hold P", "cell 3 0", "press left", "release P" };
+			"click Weapons", "click Beam Turret", "hold C", "cell 3 0", "press left", "release C" };
 		// Cockpit, a Beam Turret at (2,0) with its crew.
 		private static readonly string[] Turret = { "click Builder", "cell 0 0", "press left", "click Weapons", "click Beam Turret", "cell 2 0", "press left" };
 		// Cockpit, an Ammo Supplier at (-1,0) and a Beam Turret above it at (-1,1).
