@@ -24,10 +24,11 @@ namespace ShipBuilder {
 		public int ShotsFired { get; set; }
 
 		/// <summary>
-		/// The server plays allegiance 0 and a client 1; single player is 0.
+		/// Each peer plays its own player number (the server 0, clients 1, 2 ...), kept below
+		/// MaxAllegiances; single player is 0.
 		/// </summary>
 		public int LocalAllegiance {
-			get { return Network.isClient ? Mathf.Min(1, Constants.Global.MaxAllegiances - 1) : 0; }
+			get { return Network.isClient ? Mathf.Min(int.Parse(Network.player.ToString()), Constants.Global.MaxAllegiances - 1) : 0; }
 		}
 
 		/// <summary>
@@ -39,6 +40,12 @@ namespace ShipBuilder {
 
 		public ShipManager SelectedShip {
 			get { return PlayerShips.FirstOrDefault(s => s.Exists); }
+		}
+
+		public void Awake0() {
+			// Group 1 is left running while the loader holds group 0, so the spawn RPC of Start0
+			// reaches the other peers.
+			networkView.group = 1;
 		}
 
 		public override void OnEnable() {

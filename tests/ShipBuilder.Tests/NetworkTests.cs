@@ -24,6 +24,8 @@ namespace ShipBuilder.Tests {
 			Assert.False(Network.isMessageQueueRunning);
 			string screen = Run("frames 1");
 			Assert.True(Network.isMessageQueueRunning);
+			// The spawn RPC went out in group 1, which the loader does not hold.
+			Assert.Equal(1, GameLogic.Current.networkView.group);
 			Assert.Contains("parts 3 people 3", screen);
 			ShipManager ship = ShipManager.AllShips.Single();
 			Assert.Same(ship, GameLogic.Current.SelectedShip);
