@@ -17,6 +17,5 @@ namespace Halfling
 		/// <summary>The file name without its extension, e.g. "My Ship".</summary>
 		public string FilenameWithoutExtension { get { return Path.GetFileNameWithoutExtension(_path); } }
 		public static explicit operator string(AbsolutePath path) { return path._path; }
-		public override string ToString() { return _path; }
 	}
 }

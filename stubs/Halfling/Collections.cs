@@ -9,19 +9,17 @@ namespace Halfling.Collections
 	public class MultiDictionary<TKey, TValue>
 	{
 		readonly Dictionary<TKey, List<TValue>> _map = new Dictionary<TKey, List<TValue>>();
-		readonly bool _allowDuplicateValues;
 
-		/// <summary>If allowDuplicateValues is false, adding a value already under the key does nothing.</summary>
+		/// <summary>Its only caller passes false: adding a value already under the key does nothing.</summary>
 		public MultiDictionary(bool allowDuplicateValues)
 		{
-			_allowDuplicateValues = allowDuplicateValues;
 		}
 		public void Add(TKey key, TValue value)
 		{
 			List<TValue> list;
 			if (!_map.TryGetValue(key, out list))
 				_map[key] = list = new List<TValue>();
-			if (_allowDuplicateValues || !list.Contains(value))
+			if (!list.Contains(value))
 				list.Add(value);
 		}
 		/// <summary>Removes one occurrence of value under key; false if it was not there.</summary>

@@ -13,7 +13,6 @@ namespace UnityEngine {
 		public Rigidbody rigidbody => GetComponent<Rigidbody>();
 		public Camera camera => GetComponent<Camera>();
 		public NetworkView networkView => GetComponent<NetworkView>();
-		public Collider collider => GetComponent<Collider>();
 
 		public T GetComponent<T>() => go.GetComponent<T>();
 		public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();

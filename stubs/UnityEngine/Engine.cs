@@ -213,11 +213,8 @@ namespace UnityEngine {
 	}
 
 	public enum KeyCode {
-		None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Comma = 44, Minus = 45, Period = 46,
-		Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-		A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-		UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-		RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt
+		Comma = 44, Period = 46, C = 99, Y = 121, Z = 122,
+		RightShift = 303, LeftShift, RightControl, LeftControl
 	}
 
 	public static class Application {

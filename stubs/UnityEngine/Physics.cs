@@ -138,13 +138,12 @@ namespace UnityEngine {
 	}
 
 	public class SphereCollider : Collider {
-		public Vector3 center;
 		public float radius = 0.5f;
 
 		internal override Physics.Shape Shape() {
 			Vector3 ls = transform.lossyScale;
 			float scale = Math.Max(Math.Abs(ls.x), Math.Max(Math.Abs(ls.y), Math.Abs(ls.z)));
-			return new Physics.Shape { C = transform.TransformPoint(center), R = radius * scale };
+			return new Physics.Shape { C = transform.position, R = radius * scale };
 		}
 	}
 

@@ -157,12 +157,11 @@ namespace UnityEngine {
 	}
 
 	public class RenderTexture : Texture {
-		public int width, height, depth;
+		public int width, height;
 
 		public RenderTexture(int width, int height, int depth) {
 			this.width = width;
 			this.height = height;
-			this.depth = depth;
 		}
 	}
 

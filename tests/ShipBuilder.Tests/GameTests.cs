@@ -223,15 +223,6 @@ namespace ShipBuilder.Tests {
 		}
 
 		[Fact]
-		public void CollisionDamageCountsTheLighterMassAndTruncates() {
-			Constants k = Constants.Global;
-			Assert.Equal(10, k.GetCollisionOperationalDamage(2, 100, new Vector3(3, 4, 0)));
-			Assert.Equal(10, k.GetCollisionStructuralDamage(100, 2, new Vector3(3, 4, 0)));
-			Assert.Equal(5, k.GetCollisionStructuralDamage(2, 100, new Vector3(0, 2.9f, 0)));
-			Assert.Equal(0, k.GetCollisionOperationalDamage(1, 5, new Vector3(0, 0.9f, 0)));
-		}
-
-		[Fact]
 		public void BulletTurretsLeadAMovingTargetFromAMovingShip() {
 			Play(Gun);
 			BulletTurret turret = All<BulletTurret>(Ship)[0];

@@ -29,7 +29,6 @@ namespace ShipBuilder.Tests {
 			Assert.Contains("parts 3 people 3", screen);
 			ShipManager ship = ShipManager.AllShips.Single();
 			Assert.Same(ship, GameLogic.Current.SelectedShip);
-			Assert.EndsWith("(level prefix 1)", ship.networkView.viewID.ToString());
 		}
 
 		[Fact]

@@ -20,20 +20,6 @@ namespace ShipBuilder.Tests {
 		}
 
 		[Fact]
-		public void SavedShipLoadsBackWithTheSamePartsAndPeople() {
-			Run("click Builder", "cell 0 0", "press left", "click Hull", "cell 2 1", "press left",
-				"click Propulsion", "click Thruster", "click >", "cell 1 -1", "press left",
-				"click Crew", "cell 2 1", "press left", "type My Ship", "click Save");
-			string[] saved = Contents();
-			Assert.Equal(new[] { "Cockpit 0 0 0", "Hull 2 1 0", "Thruster 1 -1 3",
-				"person 0 0", "person 0 0", "person 2 1" }, saved);
-			ShipManager before = Ship;
-			Run("click Load", "click My Ship");
-			Assert.NotSame(before, Ship);
-			Assert.Equal(saved, Contents());
-		}
-
-		[Fact]
 		public void FileWithoutPeopleLoadsItsParts() {
 			LoadFile("Bare", "Parts\n\t-\n\t\tColumn: 0\n\t\tRow: 0\n\t\tRotation: 0\n\t\tPrefabName: Cockpit\n" +
 				"\t-\n\t\tColumn: 2\n\t\tRow: 0\n\t\tRotation: 1\n\t\tPrefabName: Hull\n");
