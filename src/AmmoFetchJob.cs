@@ -95,7 +95,7 @@ namespace ShipBuilder
             }
 
             // Check to see if our ammo suppler can supply ammo.
-            else if (_consumer.CurrentAmmoSupplier.ShipPart.CanOperate)
+            else if (_consumer.CurrentAmmoSupplier != null && _consumer.CurrentAmmoSupplier.ShipPart.CanOperate)
             {
                 // Get an ammo.
                 person.CarryingAmmo = true;

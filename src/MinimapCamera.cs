@@ -22,6 +22,12 @@ namespace ShipBuilder
 			camera.aspect = (float)MinimapWidth / (float)MinimapHeight;
 		}
 
+		public void OnDestroy()
+		{
+			// The render texture made in Awake0 goes with the camera.
+			Destroy(camera.targetTexture);
+		}
+
 		public void OnPostRender()
 		{
 			// The camera currently rendering (this minimap camera)

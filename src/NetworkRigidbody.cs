@@ -3,7 +3,7 @@ using UnityEngine;
 namespace ShipBuilder
 {
     [AddComponentMenu("Misc/Network Rigidbody")]
-    [RequireComponent(typeof(NetworkRigidbody))]
+    [RequireComponent(typeof(NetworkView))]
     public class NetworkRigidbody : OrderedBehavior
     {
         /// <summary>

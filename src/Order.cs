@@ -194,6 +194,7 @@ namespace ShipBuilder {
 			_part.AddIntendedCrew( person );
 		}
 		protected override void OnFollowerRemoved( Person person ) {
+			_arrivedPeople.Remove( person );
 			_part.RemoveCurrentCrew( person );
 			_part.RemoveIntendedCrew( person );
 		}

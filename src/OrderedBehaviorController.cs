@@ -18,8 +18,8 @@ namespace ShipBuilder
             public readonly bool Remove;
 
             /// <summary>
-            /// Each registration makes a new wrapper, so an unregister only finds its matching add
-            /// if the wrapper compares equal by value; the wrapper defines no equality of its own.
+            /// Each registration makes a new wrapper; wrappers of the same call compare equal, so an
+            /// unregister finds its matching add.
             /// </summary>
             public RegisteredCall(HashSet<OrderedEventCallWrapper> callSet, OrderedEventCall call, bool remove)
             {
@@ -40,6 +40,17 @@ namespace ShipBuilder
                 Call = call;
                 Target = (OrderedBehavior)call.Target;
                 MethodNameForProfiler = call.Method.DeclaringType + "." + call.Method.Name;
+            }
+
+            public override bool Equals(object obj)
+            {
+                var other = obj as OrderedEventCallWrapper;
+                return other != null && Call.Equals(other.Call);
+            }
+
+            public override int GetHashCode()
+            {
+                return Call.GetHashCode();
             }
         }
 

@@ -54,9 +54,9 @@ namespace ShipBuilder
 
 		/// <summary>
 		/// Per-instance phase offset so thrusters built together do not flicker in step; it is
-		/// drawn once when the component is constructed.
+		/// drawn once in Awake, as Unity allows no Random call while it constructs a component.
 		/// </summary>
-		private readonly float _randomVarianceOffset = Random.Range(0f, 1f);
+		private float _randomVarianceOffset;
 
 		private float _activationLevel;
 		private float _baseMinFlameSize;
@@ -110,6 +110,7 @@ namespace ShipBuilder
 			// Base sizes must be read before FixedUpdate rescales them each step.
 			_baseMinFlameSize = FlameEmitter.minSize;
 			_baseMaxFlameSize = FlameEmitter.maxSize;
+			_randomVarianceOffset = Random.Range(0f, 1f);
 
 			if (Light != null)
 			{

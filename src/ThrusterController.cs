@@ -100,7 +100,7 @@ namespace ShipBuilder
 
                     var srf = srfs[i];
                     var fsrf = zeroTorque ? FactorSRF(srfs[i], true) : fsrfs[i];
-                    var fsrfNormal = fsrfNormals[i];
+                    var fsrfNormal = zeroTorque ? fsrf.normalized : fsrfNormals[i];
 
                     // Thrusters can be sorted by how closely their direction, pushed forward or
                     // eased back, matches what is still unmet.

@@ -144,6 +144,7 @@ namespace ShipBuilder.Tests {
 			far.OnDamage(far.MaxOperationalHealth, 0);
 			Assert.Null(ammo.CurrentAmmoSupplier);
 			Assert.Null(job.GetDestination(fetcher));
+			job.OnArrived(fetcher);
 			Run("frames 120");
 			Assert.Equal(0, ammo.CurAmmo);
 			Assert.False(fetcher.CarryingAmmo);

@@ -70,13 +70,18 @@ namespace ShipBuilder.Tests {
 		}
 
 		[Fact]
-		public void CallRegisteredDuringAPhaseRunsOnlyAfterIt() {
-			Fixture().AddComponent<Spawner>();
+		public void CallRegisteredDuringAPhaseRunsOnlyAfterItUntilUnregistered() {
+			GameObject go = Fixture();
+			go.AddComponent<Spawner>();
 			Run("frames 1");
 			Assert.Equal(new[] { "Spawner.Update0", "Late.Awake1", "Late.OnEnable1" }, Log);
 			Log.Clear();
 			Run("frames 1");
 			Assert.Equal(new[] { "Late.Start0", "Spawner.Update0", "Late.Update2" }, Log);
+			OrderedBehaviorController.Instance.UnregisterUpdateCall(go.GetComponent<Late>().Update2, 2);
+			Log.Clear();
+			Run("frames 1");
+			Assert.Equal(new[] { "Spawner.Update0" }, Log);
 		}
 
 		[Fact]
