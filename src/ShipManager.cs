@@ -140,9 +140,9 @@ namespace ShipBuilder
             if (c.contacts.Length == 0 || c.rigidbody == null) return;
 
             int layer = c.gameObject.layer;
-            // Only layer 12 or layers 28 to 31 (the high four bits of the mask) can hurt parts.
-            if (layer != 12 &&
-                ((1 << layer) & -268435456) == 0)
+            // Only the asteroid layer or an allegiance layer can hurt parts.
+            if (layer != Layers.Asteroids &&
+                ((1 << layer) & Layers.AllAllegiancesMask) == 0)
                 return;
 
             var combinedCollider = c.contacts[0].thisCollider

@@ -125,7 +125,7 @@ namespace ShipBuilder
                 // to find targets. This is significantly faster than the above behaviour, and is
                 // expected to be more common.
                 RaycastHit hit;
-                int enemyMask = Layers.GetEnemyMask(Ship.Allegiance) | 4096;
+                int enemyMask = Layers.GetEnemyMask(Ship.Allegiance) | Layers.AsteroidsMask;
 	            if(Physics.Raycast(GetSpawnLoc(), GetSpawnDirection(), out hit, _range, enemyMask))
 	            {
                     // If we hit an enemy, we have to make sure that we don't hit a friendly
@@ -304,7 +304,7 @@ namespace ShipBuilder
 
         private void GetAvailableTargets(List<TargetInfo> targets)
         {
-            int enemyMask = Layers.GetEnemyMask(Ship.Allegiance) | 4096;
+            int enemyMask = Layers.GetEnemyMask(Ship.Allegiance) | Layers.AsteroidsMask;
             Collider[] colliders = Physics.OverlapSphere(transform.position, _range, enemyMask);
             foreach (Collider collider in colliders)
             {
