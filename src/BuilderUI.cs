@@ -401,7 +401,7 @@ namespace ShipBuilder
 				AbsolutePath path = new AbsolutePath(file);
 				if (GUILayout.Button(path.FilenameWithoutExtension))
 					SceneLoader.LoadBuilder((string)path);
-				Tooltip((string)path.Filename);
+				Tooltip(path.Filename);
 			}
 			GUILayout.EndScrollView();
 		}

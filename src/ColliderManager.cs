@@ -85,7 +85,7 @@ namespace ShipBuilder {
                 // side is added only if every cell along that whole edge is still pending.
                 // Example: pending cells at columns 0-2, rows 0-1, seeded at (1,0), end as rect
                 // (0,0,3,2) after one pass, and the next pass stops every side.
-                while((addLeft || addBottom || addRight) || (addTop)) {
+                while(addLeft || addBottom || addRight || addTop) {
                     // Test left
                     if(addLeft) {
                         for(int r = rect.Y; r < rect.Top; r++) {

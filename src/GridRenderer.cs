@@ -39,7 +39,7 @@ namespace ShipBuilder {
 			while ( worldSpacing > res )
 				res *= ResolutionIncrementFactor;
 			float higherResSpacing = (float)res / ResolutionIncrementFactor;
-			float lowerResSpacing = (float)res;
+			float lowerResSpacing = res;
 			// With spacing 5 between 4 and 8, this gives 0.75. The finer grid fades out as spacing
 			// nears res.
 			float lowerResAlpha = Mathf.Lerp( 1f, 0f, ( worldSpacing - higherResSpacing ) / 

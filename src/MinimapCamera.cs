@@ -19,7 +19,7 @@ namespace ShipBuilder
 			camera.targetTexture = new RenderTexture(MinimapWidth, MinimapHeight, 0);
 
 			// Set the aspect ratio of the camera
-			camera.aspect = (float)MinimapWidth / (float)MinimapHeight;
+			camera.aspect = (float)MinimapWidth / MinimapHeight;
 		}
 
 		public void OnDestroy()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Debug = System.Diagnostics.Debug;
 
 namespace ShipBuilder
 {
@@ -62,8 +61,7 @@ namespace ShipBuilder
             // Zero all out for starts.
             foreach (var thruster in thrusters)
             {
-                var t = thruster;
-                t.ActivationLevel = 0;
+                thruster.ActivationLevel = 0;
             }
 
             // If it's just all zero we're done.
@@ -76,7 +74,7 @@ namespace ShipBuilder
             var originalSRF = desiredSRF;
 
             Vector3[] srfs = new Vector3[thrusters.Count], fsrfs = new Vector3[thrusters.Count], fsrfNormals = new Vector3[thrusters.Count];
-            for (int i = 0; (i < thrusters.Count); i++)
+            for (int i = 0; i < thrusters.Count; i++)
             {
                 srfs[i] = thrusters[i].GetSRF();
                 fsrfs[i] = FactorSRF(srfs[i], false);
@@ -94,7 +92,7 @@ namespace ShipBuilder
 
                 // Sort by distance from min/max to our desired value, in the order we want them to apply power
                 _sortedThrusters.Clear();
-                for (int i = 0; (i < thrusters.Count); i++)
+                for (int i = 0; i < thrusters.Count; i++)
                 {
                     var thruster = thrusters[i];
 
