@@ -771,13 +771,13 @@ namespace ShipBuilder
 		public void Redo()
 		{
 			LinkedList<UndoRedoAction> redoActions = _redoStack.Pop();
-			var doneSpecialActions = new LinkedList<UndoRedoAction>();
+			var undoActions = new LinkedList<UndoRedoAction>();
 			foreach (UndoRedoAction action in redoActions)
 			{
-				UndoRedoAction doneSpecialAction = action.Do(this);
-				doneSpecialActions.AddFirst(doneSpecialAction);
+				UndoRedoAction undoAction = action.Do(this);
+				undoActions.AddFirst(undoAction);
 			}
-			_undoStack.Push(doneSpecialActions);
+			_undoStack.Push(undoActions);
 			_needRecalculate = true;
 		}
 

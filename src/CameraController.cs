@@ -154,8 +154,8 @@ namespace ShipBuilder {
 		public Vector3 ScreenToWorldPoint(Vector2 screenPoint) {
 			// The depth is the camera's distance to the z = 0 plane, so points are projected onto
 			// that plane.
-			Vector3 i = new Vector3(screenPoint.x, screenPoint.y, -transform.position.z);
-			return camera.ScreenToWorldPoint(i);
+			Vector3 pointAtDepth = new Vector3(screenPoint.x, screenPoint.y, -transform.position.z);
+			return camera.ScreenToWorldPoint(pointAtDepth);
 		}
 
 		private void UpdateCamera() {

@@ -99,7 +99,7 @@ namespace ShipBuilder
         }
 
         /// <summary>
-        /// Unssigns the specified person from this job.
+        /// Unassigns the specified person from this job.
         /// </summary>
         public void UnassignPerson(Person person)
         {

@@ -43,7 +43,7 @@ namespace ShipBuilder {
             var jobQueue = new MinQueue<Job>(_jobs.Where(j => j.DesiredPeople > 0 && Time.time >= j.LastUnsuccesfulAssignmentTime + UnsuccesfulAssignmentDelay));
             Profiler.EndSample();
 
-            var helper = new List<Person>();
+            var foundPeople = new List<Person>();
 
             Profiler.BeginSample("Do job assignments.");
             // Each pass dequeues one job, so at most JobAssignmentsPerFrame jobs are tried per
@@ -53,13 +53,13 @@ namespace ShipBuilder {
 
                 int needed = job.DesiredPeople;
                 Profiler.BeginSample("FindAvailablePeople");
-                FindAvailablePeople(helper, job.SearchOrigin, job.SeekingPriority, needed, job);
+                FindAvailablePeople(foundPeople, job.SearchOrigin, job.SeekingPriority, needed, job);
                 Profiler.EndSample();
 
                 // All-or-nothing: a job is staffed only when exactly the desired number of people
                 // was found; otherwise nobody is assigned and the job waits out the retry delay.
-                if( helper.Count == needed ) {
-                    foreach( var person in helper )
+                if( foundPeople.Count == needed ) {
+                    foreach( var person in foundPeople )
                         person.CurrentJob = job;
                 } else {
                     job.LastUnsuccesfulAssignmentTime = Time.time;
@@ -67,7 +67,7 @@ namespace ShipBuilder {
 
                 // The list is reused across jobs, so it must be emptied before the next search
                 // fills it.
-                helper.Clear();
+                foundPeople.Clear();
             }
             Profiler.EndSample();
         }
@@ -151,9 +151,9 @@ namespace ShipBuilder {
                 // falls in [i, Count).
                 int j = UnityEngine.Random.Range(i, _jobs.Count);
 
-                var helper = _jobs[j];
+                var temp = _jobs[j];
                 _jobs[j] = _jobs[i];
-                _jobs[i] = helper;
+                _jobs[i] = temp;
             }
         }
 

@@ -168,21 +168,21 @@ namespace ShipBuilder
         {
             this.Filepath = filepath;
             var tf = new TreeFile();
-            var sl = new List<SerializedPartData>(Parts.Count);
+            var partData = new List<SerializedPartData>(Parts.Count);
             foreach (var part in Parts)
             {
-                sl.Add(new SerializedPartData(part));
+                partData.Add(new SerializedPartData(part));
             }
-            Serializer.Default.TreeSerialize(tf, "Parts", sl);
+            Serializer.Default.TreeSerialize(tf, "Parts", partData);
 
-            var sp = new List<SerializedPersonData>(People.Count);
+            var personData = new List<SerializedPersonData>(People.Count);
             foreach (var person in People)
             {
                 // Only the part a person currently stands in is stored, not any position within
                 // it.
-                sp.Add(new SerializedPersonData(person.GetCurrentPart()));
+                personData.Add(new SerializedPersonData(person.GetCurrentPart()));
             }
-            Serializer.Default.TreeSerialize(tf, "People", sp);
+            Serializer.Default.TreeSerialize(tf, "People", personData);
 
             tf.Format(Formatters.Normal);
             tf.SaveAs(filepath);
@@ -210,8 +210,8 @@ namespace ShipBuilder
         {
             // Parts are placed before people, because each person is spawned into the part found
             // at its saved cell.
-            var sp = Serializer.Default.TreeDeserialize<List<SerializedPartData>>(node, "Parts");
-            foreach (var spd in sp)
+            var partData = Serializer.Default.TreeDeserialize<List<SerializedPartData>>(node, "Parts");
+            foreach (var spd in partData)
             {
                 // Prefabs are matched by name; an unknown name is logged and skipped and the rest
                 // still loads.
@@ -230,9 +230,9 @@ namespace ShipBuilder
             // The People section is optional; files without it load parts only.
             if (node.ValidatePath("People"))
             {
-                var sd = Serializer.Default.TreeDeserialize<List<SerializedPersonData>>
+                var personData = Serializer.Default.TreeDeserialize<List<SerializedPersonData>>
                     (node, "People");
-                foreach (var spd in sd)
+                foreach (var spd in personData)
                 {
                     var part = Parts.GetPartAt(spd.PartColumn, spd.PartRow);
                     if (part != null)
@@ -348,8 +348,8 @@ namespace ShipBuilder
             {
                 var newBridgePosition = this.rigidbody.worldCenterOfMass;
                 var displacement = newBridgePosition - oldBridgePosition;
-                var pi = Ship.Bridge.GetComponent<PlayerInput>();
-                pi.ShiftMoveToPosition((Vector2)displacement);
+                var playerInput = Ship.Bridge.GetComponent<PlayerInput>();
+                playerInput.ShiftMoveToPosition(displacement);
             }
         }
 

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ShipBuilder.Tests {
 	/// <summary>
-	/// The crew and their jobs (issue 10). The Cockpit brings two people and needs one, so every
+	/// The crew and their jobs. The Cockpit brings two people and needs one, so every
 	/// ship here has one spare person. Beam Turrets reach no asteroid from the start.
 	/// </summary>
 	public class CrewTests : HostTest {
